@@ -48,7 +48,7 @@ namespace GameBlockService
                         // SIDs beginning S-1-5-21 belong to real user accounts, which leaves out
                         // built-in service SIDs such as S-1-5-18. The "_Classes" hives hold file
                         // associations, not an Uninstall key.
-                        if (sid.StartsWith("S-1-5-21") && !sid.EndsWith("_Classes")) {
+                        if (sid.StartsWith("S-1-5-21", StringComparison.OrdinalIgnoreCase) && !sid.EndsWith("_Classes", StringComparison.OrdinalIgnoreCase)) {
                             string userUninstallKeyPath = sid + @"\SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall";
                             ScanRegistryKeyExplicit(RegistryHive.Users, userUninstallKeyPath, RegistryView.Registry64, apps);
                             ScanRegistryKeyExplicit(RegistryHive.Users, userUninstallKeyPath, RegistryView.Registry32, apps);

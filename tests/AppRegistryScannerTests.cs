@@ -137,5 +137,21 @@ namespace GameBlockService.Tests
             // An icon that is no .exe falls through to InstallLocation.
             Assert.Equal(Md5Of(tool), Find(apps, "Ico App").AppHash);
         }
+
+        [Fact]
+        public void ScansLoadedUserHivesAfterTheMachineEntries()
+        {
+            string user = @"S-1-5-21-1111-2222-3333-1001";
+            AddEntry(RegistryHive.Users, user + @"\" + UninstallKeyPath + @"\Mine", "DisplayName", "User App", "UninstallString", "remove-user");
+            AddEntry(RegistryHive.Users, user + @"\" + UninstallKeyPath + @"\Shared", "DisplayName", "Shared App", "Publisher", "User", "UninstallString", "remove-user-copy");
+            AddEntry(RegistryHive.Users, user + @"_Classes\" + UninstallKeyPath + @"\Classes", "DisplayName", "Classes App", "UninstallString", "remove-classes");
+            AddEntry(RegistryHive.Users, @"S-1-5-18\" + UninstallKeyPath + @"\Service", "DisplayName", "Service App", "UninstallString", "remove-service");
+            AddMachineEntry("Shared", "DisplayName", "Shared App", "Publisher", "Machine", "UninstallString", "remove-shared");
+
+            List<InstalledApp> apps = AppRegistryScanner.GetInstalledApplications();
+
+            Assert.Equal(new[] { "Shared App", "User App" }, apps.Select(a => a.AppName).OrderBy(n => n));
+            Assert.Equal(new[] { "Machine", "remove-shared" }, new[] { Find(apps, "Shared App").Publisher, Find(apps, "Shared App").UninstallString });
+        }
     }
 }
