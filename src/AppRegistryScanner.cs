@@ -179,10 +179,10 @@ namespace GameBlockService
                 {
                     displayIcon = displayIcon.Trim();
                     // Strips a trailing icon index: for "C:\App\app.exe,0" (length 16) the comma
-                    // sits at 14, which is greater than 11, so the path becomes "C:\App\app.exe".
+                    // sits at 14, which is at least 11, so the path becomes "C:\App\app.exe".
                     // A comma earlier in the string is left alone as part of the path.
                     int lastComma = displayIcon.LastIndexOf(',');
-                    if (lastComma != -1 && lastComma > displayIcon.Length - 5) // usually ,0 or ,-102
+                    if (lastComma != -1 && lastComma >= displayIcon.Length - 5) // usually ,0 or ,-102
                     {
                         exePath = displayIcon.Substring(0, lastComma).Trim();
                     }

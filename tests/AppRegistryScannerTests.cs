@@ -123,15 +123,19 @@ namespace GameBlockService.Tests
         [Fact]
         public void DisplayIconRulesPickThePathAndTheCopy()
         {
+            string indexed = WriteExe("indexed/app.exe", 64);
             string icon = WriteExe("preferred/app.exe", 64);
             string copy = WriteExe("preferred/old/app.exe", 128);
             string ico = WriteExe("ico/app.ico", 4096);
             string tool = WriteExe("ico/tool.exe", 32);
+            AddMachineEntry("Indexed", "DisplayName", "Indexed App", "DisplayIcon", indexed + ",-102", "UninstallString", "none");
             AddMachineEntry("Preferred", "DisplayName", "Preferred App", "DisplayIcon", "\"" + icon + "\"", "UninstallString", "none");
             AddMachineEntry("Ico", "DisplayName", "Ico App", "DisplayIcon", ico, "InstallLocation", Path.Combine(dir, "ico"), "UninstallString", "none");
 
             List<InstalledApp> apps = AppRegistryScanner.GetInstalledApplications();
 
+            // A four-character icon index is stripped, so the .exe itself is hashed.
+            Assert.Equal(Md5Of(indexed), Find(apps, "Indexed App").AppHash);
             // A larger copy of the icon's file in a subfolder beats the icon's own file.
             Assert.Equal(Md5Of(copy), Find(apps, "Preferred App").AppHash);
             // An icon that is no .exe falls through to InstallLocation.
