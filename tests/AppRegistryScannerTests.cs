@@ -155,7 +155,8 @@ namespace GameBlockService.Tests
             List<InstalledApp> apps = AppRegistryScanner.GetInstalledApplications();
 
             Assert.Equal(new[] { "Shared App", "User App" }, apps.Select(a => a.AppName).OrderBy(n => n));
-            Assert.Equal(new[] { "Machine", "remove-shared" }, new[] { Find(apps, "Shared App").Publisher, Find(apps, "Shared App").UninstallString });
+            InstalledApp shared = Find(apps, "Shared App");
+            Assert.Equal(new[] { "Machine", "remove-shared" }, new[] { shared.Publisher, shared.UninstallString });
         }
     }
 }
