@@ -334,12 +334,11 @@ namespace GameBlockService
                                     long fileSize = fi.Length;
                                     DateTime fileMod = File.GetLastWriteTime(file);
 
-                                    // In this first pass, a file matching preferredName inside a
-                                    // subdirectory (not baseDir) and with a nonzero size competes
-                                    // by size, then by newer write time.
+                                    // In this first pass, a file matching preferredName in baseDir
+                                    // or a subdirectory and with a nonzero size competes by size,
+                                    // then by newer write time.
                                     if (!string.IsNullOrEmpty(preferredName) && 
                                         string.Equals(Path.GetFileName(file), preferredName, StringComparison.OrdinalIgnoreCase) && 
-                                        !string.Equals(dir, baseDir, StringComparison.OrdinalIgnoreCase) && 
                                         fileSize > 0)
                                     {
                                         if (fileSize > maxSize || (fileSize == maxSize && fileMod > maxDate))
@@ -353,13 +352,11 @@ namespace GameBlockService
                                     {
                                         // Any other file is recorded only while nothing is chosen
                                         // yet, so the first non-ignored executable becomes a
-                                        // placeholder. A preferred-name copy replaces it only if
-                                        // that copy is larger, or the same size and newer.
+                                        // placeholder. Its size is not recorded, so any
+                                        // preferred-name copy replaces it.
                                         if (string.IsNullOrEmpty(bestExePath))
                                         {
-                                            maxSize = fileSize;
                                             bestExePath = file;
-                                            maxDate = fileMod;
                                         }
                                     }
                                 }

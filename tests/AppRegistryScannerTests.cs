@@ -128,8 +128,15 @@ namespace GameBlockService.Tests
             string copy = WriteExe("preferred/old/app.exe", 128);
             string ico = WriteExe("ico/app.ico", 4096);
             string tool = WriteExe("ico/tool.exe", 32);
+            WriteExe("root/one.exe", 16);
+            WriteExe("root/two.exe", 16);
+            // The icon is whichever file the folder lists last, and the one listed first is made larger.
+            string[] listed = Directory.GetFiles(Path.Combine(dir, "root"), "*.exe");
+            string rootIcon = listed[1];
+            WriteExe(Path.Combine("root", Path.GetFileName(listed[0])), 4096);
             AddMachineEntry("Indexed", "DisplayName", "Indexed App", "DisplayIcon", indexed + ",-102", "UninstallString", "none");
             AddMachineEntry("Preferred", "DisplayName", "Preferred App", "DisplayIcon", "\"" + icon + "\"", "UninstallString", "none");
+            AddMachineEntry("Root", "DisplayName", "Root App", "DisplayIcon", rootIcon, "UninstallString", "none");
             AddMachineEntry("Ico", "DisplayName", "Ico App", "DisplayIcon", ico, "InstallLocation", Path.Combine(dir, "ico"), "UninstallString", "none");
 
             List<InstalledApp> apps = AppRegistryScanner.GetInstalledApplications();
@@ -138,6 +145,8 @@ namespace GameBlockService.Tests
             Assert.Equal(Md5Of(indexed), Find(apps, "Indexed App").AppHash);
             // A larger copy of the icon's file in a subfolder beats the icon's own file.
             Assert.Equal(Md5Of(copy), Find(apps, "Preferred App").AppHash);
+            // The icon's own file beats a larger executable listed before it in the same folder.
+            Assert.Equal(Md5Of(rootIcon), Find(apps, "Root App").AppHash);
             // An icon that is no .exe falls through to InstallLocation.
             Assert.Equal(Md5Of(tool), Find(apps, "Ico App").AppHash);
         }
