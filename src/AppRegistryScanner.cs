@@ -245,7 +245,9 @@ namespace GameBlockService
                     }
                     else
                     {
-                        int space = cleanPath.IndexOf(" ");
+                        // The path ends at the first space after ".exe", so a folder name
+                        // with spaces stays whole.
+                        int space = cleanPath.IndexOf(" ", Math.Max(0, cleanPath.IndexOf(".exe", StringComparison.OrdinalIgnoreCase)));
                         if (space != -1)
                         {
                             uninstallerPath = cleanPath.Substring(0, space);
