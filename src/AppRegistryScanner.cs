@@ -332,8 +332,7 @@ namespace GameBlockService
                             {
                                 try
                                 {
-                                    FileInfo fi = new FileInfo(file);
-                                    long fileSize = fi.Length;
+                                    long fileSize = new FileInfo(file).Length;
                                     DateTime fileMod = File.GetLastWriteTime(file);
 
                                     // In this first pass, a file matching preferredName in baseDir
